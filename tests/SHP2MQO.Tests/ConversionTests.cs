@@ -60,10 +60,11 @@ namespace SHP2MQO.Tests
                 "\tTriangles: 1\n" +
                 "\t\t2,1,0\n");
 
+            const string header = "\tvisible 15\n\tlocking 0\n\tshading 1\n\tfacet 59.5\n\tcolor 0.898 0.498 0.698\n\tcolor_type 0\n";
             const string uv = " M(0) UV(0.00000 0.50000 0.00000 0.00000 0.50000 0.00000) ";
             Assert.Contains(
                 "Object \"body\" {\n" +
-                "\tvisible 15\n\tlocking 0\n\tshading 1\n\tfacet 59.5\n\tcolor 0.898 0.498 0.698\n\tcolor_type 0\n" +
+                header +
                 "\tvertex 3 {\n" +
                 "\t\t11  22  33\n" +
                 "\t\t14  25  36\n" +
@@ -74,7 +75,7 @@ namespace SHP2MQO.Tests
                 "\t}\n" +
                 "}\n" +
                 "Object \"head\" {\n" +
-                "\tvisible 15\n\tlocking 0\n\tshading 1\n\tfacet 59.5\n\tcolor 0.898 0.498 0.698\n\tcolor_type 0\n" +
+                header +
                 "\tvertex 3 {\n" +
                 "\t\t1  2  3\n" +
                 "\t\t4  5  6\n" +
