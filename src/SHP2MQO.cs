@@ -13,6 +13,7 @@
 
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 
 namespace SHP2MQO
@@ -69,7 +70,8 @@ namespace SHP2MQO
             POSITION,
             NORMAL,
             VERTICE,
-            FACE
+            FACE,
+            STRIP
 
         }
 
@@ -146,9 +148,9 @@ namespace SHP2MQO
                                 line = line.Replace("pos:", "");
                                 line = line.Trim();
                                 strs = line.Split(' ');
-                                objpos.X = Convert.ToDouble(strs[0]);
-                                objpos.Y = Convert.ToDouble(strs[1]);
-                                objpos.Z = Convert.ToDouble(strs[2]);
+                                objpos.X = Convert.ToDouble(strs[0], CultureInfo.InvariantCulture);
+                                objpos.Y = Convert.ToDouble(strs[1], CultureInfo.InvariantCulture);
+                                objpos.Z = Convert.ToDouble(strs[2], CultureInfo.InvariantCulture);
                             }
                             if (line.Contains("Positions"))
                             {
@@ -198,11 +200,11 @@ namespace SHP2MQO
                             }
                             else if (line.Contains("Strips"))
                             {
-                                // The state returns to FRAGMENT, and remaining lines are skipped
-                                // until the next Fragment, Positions or pos line.
+                                // The vertex block stays open, and remaining lines are skipped
+                                // until the next Fragment. EndObj closes the block with the object.
                                 Console.WriteLine("Strips found: currently not supported");
                                 Console.WriteLine("Conversion will be imcomplete");
-                                state = State.FRAGMENT;
+                                state = State.STRIP;
                             }
                             else if (line.Contains(":"))
                             {
@@ -210,6 +212,7 @@ namespace SHP2MQO
                                 line = ParseVertex(line);
                             }
                             break;
+                        case State.STRIP:
                         case State.FACE:
                             // A new Fragment closes the current object before opening the next
                             // one. The first object is opened from the FRAGMENT state instead.
@@ -225,9 +228,9 @@ namespace SHP2MQO
 
                     }
 
-                    // This runs after the switch in every state, so any line containing a comma is
-                    // written as a face, not only lines inside a Triangles section.
-                    if (line.Contains(","))
+                    // This runs after the switch in every state but STRIP, so any other line containing
+                    // a comma is written as a face, not only lines inside a Triangles section.
+                    if (state != State.STRIP && line.Contains(","))
                     {
                         //face parsing
                         line = ParseFace(line);
@@ -338,7 +341,7 @@ namespace SHP2MQO
             _vertex.colorindex = Convert.ToInt32(strs[1]);
 
             Vertice.Add(_vertex);
-            writer.WriteLine("\t\t{0}  {1}  {2}", _vertex.pos.X, _vertex.pos.Y, _vertex.pos.Z);
+            writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "\t\t{0}  {1}  {2}", _vertex.pos.X, _vertex.pos.Y, _vertex.pos.Z));
             return line;
         }
 
@@ -389,9 +392,9 @@ namespace SHP2MQO
 
             string[] strs = line.Split(' ');
             Position pos = new Position();
-            pos.X = Convert.ToDouble(strs[0]) + objpos.X;
-            pos.Y = Convert.ToDouble(strs[1]) + objpos.Y;
-            pos.Z = Convert.ToDouble(strs[2]) + objpos.Z;
+            pos.X = Convert.ToDouble(strs[0], CultureInfo.InvariantCulture) + objpos.X;
+            pos.Y = Convert.ToDouble(strs[1], CultureInfo.InvariantCulture) + objpos.Y;
+            pos.Z = Convert.ToDouble(strs[2], CultureInfo.InvariantCulture) + objpos.Z;
             Positions.Add(pos);
             return line;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -87,6 +88,40 @@ namespace SHP2MQO.Tests
                 "}\n" +
                 "Eof\n", mqo);
             Assert.StartsWith("Metasequoia Document\n", mqo);
+        }
+
+        [Fact]
+        public void ClosesStripFragmentsAndSkipsTheirLines()
+        {
+            const string body =
+                "\tPositions: 1\n\t\t0: 1 2 3\n\tNormals: 1\n\t0: 0 0 1\n\t\t0: 255 0 0\n" +
+                "\tVertices: 1 # Position ID then Colour ID\n\t\t0: 0 0\n\tStrips: 1\n\t\t0,0,0\n";
+            string mqo = RunConverter("Fragment: a\n" + body + "Fragment: b\n" + body);
+
+            Assert.Contains("\tvertex 1 {\n\t\t1  2  3\n\t}\n}\nObject \"b\" {\n", mqo);
+            Assert.EndsWith("\tvertex 1 {\n\t\t1  2  3\n\t}\n}\nEof\n", mqo);
+            Assert.DoesNotContain("V(", mqo);
+        }
+
+        [Fact]
+        public void ReadsAndWritesDecimalPointsWhateverTheCulture()
+        {
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                string mqo = RunConverter(
+                    "Fragment: a\n\tpos: 0.5 0 0\n\tPositions: 1\n\t\t0: 1.25 2 3\n\tNormals: 1\n\t0: 0 0 1\n" +
+                    "\t\t0: 255 0 0\n\tVertices: 1 # Position ID then Colour ID\n\t\t0: 0 0\n");
+                Assert.Contains("\tvertex 1 {\n\t\t1.75  2  3\n", mqo);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
         }
     }
 }
