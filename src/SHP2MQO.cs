@@ -372,7 +372,7 @@ namespace SHP2MQO
 
             // The colour is packed as R + G*0x100 + B*0x10000 with alpha forced to 0xFF000000. For
             // example, "255 0 0" gives 0xFF0000FF (4278190335), and "0 0 255" gives 0xFFFF0000.
-            long color = Convert.ToInt64(strs[0]) + Convert.ToInt64(strs[1]) * Convert.ToInt64("100", 16) + Convert.ToInt64(strs[2]) * Convert.ToInt64("10000", 16) + Convert.ToInt64("FF000000", 16);
+            long color = Convert.ToInt64(strs[0]) + Convert.ToInt64(strs[1]) * 0x100 + Convert.ToInt64(strs[2]) * 0x10000 + 0xFF000000;
    
             Colors.Add(color);
             return line;
